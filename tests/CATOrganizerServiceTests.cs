@@ -156,7 +156,8 @@ namespace CATOrganizerSvcLib.Tests
         [Fact]
         public void TheHostServesTheServiceOverHttp()
         {
-            var start = new ProcessStartInfo("mono", "CATOrganizerHost.exe") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("mono", "CATOrganizerHost.exe") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var host = Process.Start(start))
             {
                 string line = host.StandardOutput.ReadLine();
