@@ -1,6 +1,8 @@
 using System.Data;
 using System.Data.Odbc;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CATOrganizerSvcLib.Tests")]
+
 namespace CATOrganizerSvcLib.TrackerDataSetTableAdapters
 {
     // The table adapters of the typed data set TrackerDataSet: each fills its table from the Tracker database.

@@ -1,8 +1,6 @@
 using System;
 using System.Data;
-using System.Data.Odbc;
 using System.Diagnostics;
-using System.IO;
 using System.ServiceModel;
 using Xunit;
 
@@ -11,7 +9,6 @@ namespace CATOrganizerSvcLib.Tests
     // Runs against the database stand-in (stubs/start-db.sh, publisher HO); each test starts from the same rows.
     public class CATOrganizerServiceTests
     {
-        const string ConnectionString = "Driver={MariaDB Unicode};Server=127.0.0.1;Port=2638;Database=Tracker;Uid=tracker;Pwd=tracker;Option=2";
         static readonly byte[] KnownGuid = Guid.Parse("11111111-2222-3333-4444-555555555555").ToByteArray();
         readonly CATOrganizerService service = new CATOrganizerService();
 
@@ -29,14 +26,11 @@ namespace CATOrganizerSvcLib.Tests
 
         static object Sql(string sql, params object[] values)
         {
-            using (var cn = new OdbcConnection(ConnectionString))
-            {
-                var cmd = new OdbcCommand(sql, cn);
-                foreach (object v in values)
-                    cmd.Parameters.AddWithValue("?", v);
-                cn.Open();
-                return cmd.ExecuteScalar();
-            }
+            var cmd = TrackerDataSetTableAdapters.TrackerQuery.Command(sql, values);
+            cmd.Connection.Open();
+            object result = cmd.ExecuteScalar();
+            cmd.Connection.Close();
+            return result;
         }
 
         [Fact]
