@@ -38,8 +38,8 @@ class Forwarder
                 {
                     var body = new byte[head[0] | head[1] << 8 | head[2] << 16];
                     Read(from, body);
-                    string text = Bytes.GetString(body);
-                    if (body.Length > 0 && (body[0] == 3 || body[0] == 0x16) && text.Contains("CURRENT PUBLISHER"))
+                    string text = body.Length > 0 && (body[0] == 3 || body[0] == 0x16) ? Bytes.GetString(body) : "";
+                    if (text.Contains("CURRENT PUBLISHER"))
                     {
                         body = Bytes.GetBytes(text.Replace("CURRENT PUBLISHER", publisher));
                         head[0] = (byte)body.Length; head[1] = (byte)(body.Length >> 8); head[2] = (byte)(body.Length >> 16);

@@ -6,16 +6,17 @@ set -e
 cd "$(dirname "$0")"
 d=$PWD/data
 me=$(whoami)
+db() { mariadb --no-defaults -S "$d/sock" -u "$me" "$@"; }
 if [ ! -d "$d/db" ]; then
     mkdir -p "$d"
     mariadb-install-db --no-defaults --datadir="$d/db" --user="$me" >"$d/install.log"
     new=1
 fi
 mariadbd --no-defaults --datadir="$d/db" --socket="$d/sock" --pid-file="$d/pid" --bind-address=127.0.0.1 --port=3307 --user="$me" >"$d/mariadb.log" 2>&1 &
-until mariadb --no-defaults -S "$d/sock" -u "$me" -e '' 2>/dev/null; do sleep 0.5; done
+until db -e '' 2>/dev/null; do sleep 0.5; done
 if [ -n "$new" ]; then
-    mariadb --no-defaults -S "$d/sock" -u "$me" -e "CREATE DATABASE Tracker; CREATE USER tracker@localhost IDENTIFIED BY 'tracker'; GRANT ALL ON Tracker.* TO tracker@localhost;"
-    mariadb --no-defaults -S "$d/sock" -u "$me" Tracker <../src/Tracker.sql
+    db -e "CREATE DATABASE Tracker; CREATE USER tracker@localhost IDENTIFIED BY 'tracker'; GRANT ALL ON Tracker.* TO tracker@localhost;"
+    db Tracker <../src/Tracker.sql
 fi
 mcs -out:"$d/Forwarder.exe" Forwarder.cs
 nohup mono "$d/Forwarder.exe" 2638 3307 "${1:-HO}" >"$d/forwarder.log" 2>&1 &
