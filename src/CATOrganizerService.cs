@@ -309,7 +309,7 @@ namespace CATOrganizerSvcLib
 
                             cmd.Parameters.AddWithValue("@ClaimPub", ClaimPub);
                             cmd.Parameters.AddWithValue("@ClaimId", ClaimId);
-                            cmd.Parameters.AddWithValue("@OpenCount", row["OpenCount"]);
+                            cmd.Parameters.AddWithValue("@OpenCount", ReopenCount);
                             cmd.ExecuteNonQuery();
                         }
 

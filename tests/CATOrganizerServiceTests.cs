@@ -119,6 +119,12 @@ namespace CATOrganizerSvcLib.Tests
             Assert.Equal("called", Sql("SELECT Description FROM AdjActivity WHERE AdjActivityPub = 'AB' AND AdjActivityId = 2"));
             Assert.Equal("visited", Sql("SELECT Description FROM AdjActivity WHERE AdjActivityPub = 'HO' AND AdjActivityId = 7 AND AdjusterId = 1"));
             Assert.Equal(8, Convert.ToInt32(Sql("SELECT Counter FROM LocalCounter")));
+
+            Sql("INSERT INTO ClaimStatus(ClaimPub, ClaimId, OpenCount, Closed) VALUES ('AB', 1001, 1, '2026-01-15')");
+            var rowOfAnotherCount = Updates("AB1001", Guid.NewGuid());
+            rowOfAnotherCount.Tables["Claim"].Rows[0]["OpenCount"] = 1;
+            Assert.True(service.Update("ann", "pw", "AB1001", 0, rowOfAnotherCount));
+            Assert.Equal(DBNull.Value, Sql("SELECT Contacted FROM ClaimStatus WHERE ClaimId = 1001 AND OpenCount = 1"));
         }
 
         [Fact]
