@@ -250,152 +250,157 @@ namespace CATOrganizerSvcLib
                 cn = new OdbcConnection(My.MySettingsProperty.Settings.ConnectionString);
                 cn.Open();
 
-                // get the AdjusterId and AdjusterPub
-                AdjusterPub = "";
-                AdjusterId = -1;
-                GetAdjusterInfo(cn, Username, ref AdjusterPub, ref AdjusterId);
-
-                // get Publisher
-                Publisher = GetPublisher(cn);
-
-                if (tbl != null)
+                try
                 {
-                    foreach (DataRow row in tbl.Rows)
+                    // get the AdjusterId and AdjusterPub
+                    AdjusterPub = "";
+                    AdjusterId = -1;
+                    GetAdjusterInfo(cn, Username, ref AdjusterPub, ref AdjusterId);
+
+                    // get Publisher
+                    Publisher = GetPublisher(cn);
+
+                    if (tbl != null)
                     {
-                        // split FileNumber in row
-                        ClaimPub2 = "";
-                        ClaimId2 = "";
-                        SplitFileNumber(Conversions.ToString(row["FileNumber"]), ref ClaimPub2, ref ClaimId2);
+                        foreach (DataRow row in tbl.Rows)
+                        {
+                            // split FileNumber in row
+                            ClaimPub2 = "";
+                            ClaimId2 = "";
+                            SplitFileNumber(Conversions.ToString(row["FileNumber"]), ref ClaimPub2, ref ClaimId2);
 
-                        // Most likely update failure is because of this error, so throw exception with no more processing:
-                        if (string.Compare(ClaimPub, ClaimPub2, false) != 0 || string.Compare(ClaimId, ClaimId2, false) != 0)
-                            throw new ApplicationException("File numbers for update do not match.");
+                            // Most likely update failure is because of this error, so throw exception with no more processing:
+                            if (string.Compare(ClaimPub, ClaimPub2, false) != 0 || string.Compare(ClaimId, ClaimId2, false) != 0)
+                                throw new ApplicationException("File numbers for update do not match.");
 
-                        string sql = "";
-                        // where the table has changed, update local status table
-                        if (Conversions.ToBoolean(row["ContactedDirty"]))
-                            sql = "Contacted = ?, ContactedExported = NULL";
-                        if (Conversions.ToBoolean(row["AppointmentDirty"]))
-                        {
-                            if (string.Compare(sql, "", false) != 0)
-                                sql += ", ";
-                            sql += "Appointment = ?, AppointmentExported = NULL";
-                        }
-                        if (Conversions.ToBoolean(row["InspectedDirty"]))
-                        {
-                            if (string.Compare(sql, "", false) != 0)
-                                sql += ", ";
-                            sql += "Inspected = ?, InspectedExported = NULL";
-                        }
-                        if (Conversions.ToBoolean(row["ReservesDirty"]))
-                        {
-                            if (string.Compare(sql, "", false) != 0)
-                                sql += ", ";
-                            sql += "Reserves = ?, ReservesExported = NULL";
-                        }
-
-                        if (string.Compare(sql, "", false) != 0)
-                        {
-                            sql = "UPDATE ClaimStatus SET " + sql + " WHERE ClaimPub = ? AND ClaimId = ? AND OpenCount = ?";
-                            OdbcCommand cmd = new OdbcCommand(sql, cn);
+                            string sql = "";
+                            // where the table has changed, update local status table
                             if (Conversions.ToBoolean(row["ContactedDirty"]))
-                                cmd.Parameters.AddWithValue("@Contacted", row["Contacted"]);
+                                sql = "Contacted = ?, ContactedExported = NULL";
                             if (Conversions.ToBoolean(row["AppointmentDirty"]))
-                                cmd.Parameters.AddWithValue("@Appointment", row["Appointment"]);
+                            {
+                                if (string.Compare(sql, "", false) != 0)
+                                    sql += ", ";
+                                sql += "Appointment = ?, AppointmentExported = NULL";
+                            }
                             if (Conversions.ToBoolean(row["InspectedDirty"]))
-                                cmd.Parameters.AddWithValue("@Inspected", row["Inspected"]);
+                            {
+                                if (string.Compare(sql, "", false) != 0)
+                                    sql += ", ";
+                                sql += "Inspected = ?, InspectedExported = NULL";
+                            }
                             if (Conversions.ToBoolean(row["ReservesDirty"]))
-                                cmd.Parameters.AddWithValue("@Reserves", row["Reserves"]);
+                            {
+                                if (string.Compare(sql, "", false) != 0)
+                                    sql += ", ";
+                                sql += "Reserves = ?, ReservesExported = NULL";
+                            }
 
-                            cmd.Parameters.AddWithValue("@ClaimPub", ClaimPub);
-                            cmd.Parameters.AddWithValue("@ClaimId", ClaimId);
-                            cmd.Parameters.AddWithValue("@OpenCount", ReopenCount);
-                            cmd.ExecuteNonQuery();
+                            if (string.Compare(sql, "", false) != 0)
+                            {
+                                sql = "UPDATE ClaimStatus SET " + sql + " WHERE ClaimPub = ? AND ClaimId = ? AND OpenCount = ?";
+                                OdbcCommand cmd = new OdbcCommand(sql, cn);
+                                if (Conversions.ToBoolean(row["ContactedDirty"]))
+                                    cmd.Parameters.AddWithValue("@Contacted", row["Contacted"]);
+                                if (Conversions.ToBoolean(row["AppointmentDirty"]))
+                                    cmd.Parameters.AddWithValue("@Appointment", row["Appointment"]);
+                                if (Conversions.ToBoolean(row["InspectedDirty"]))
+                                    cmd.Parameters.AddWithValue("@Inspected", row["Inspected"]);
+                                if (Conversions.ToBoolean(row["ReservesDirty"]))
+                                    cmd.Parameters.AddWithValue("@Reserves", row["Reserves"]);
+
+                                cmd.Parameters.AddWithValue("@ClaimPub", ClaimPub);
+                                cmd.Parameters.AddWithValue("@ClaimId", ClaimId);
+                                cmd.Parameters.AddWithValue("@OpenCount", ReopenCount);
+                                cmd.ExecuteNonQuery();
+                            }
+
                         }
-
                     }
-                }
 
-                // apply activity updates
-                var actTable = dsUpdates.Tables["Activity"];
-                if (actTable != null)
-                {
-                    string sql;
-                    OdbcCommand sel;
-                    OdbcCommand ins;
-                    OdbcCommand upd;
-                    Guid g;
-                    sql = "SELECT AdjActivityPub, AdjActivityId FROM AdjActivity WHERE AdjActivityGuid = ?";
-                    sel = new OdbcCommand(sql, cn);
-                    sel.Parameters.Add("@AdjActivityGuid", OdbcType.Binary);
-                    sel.Prepare();
-                    sql = "UPDATE AdjActivity SET DateTime = ?, Description = ?, AdjActivityExported = NULL WHERE ClaimPub = ? AND ClaimId = ? AND AdjActivityPub = ? AND AdjActivityId = ?";
-                    upd = new OdbcCommand(sql, cn);
-                    upd.Parameters.Add("@DateTime", OdbcType.DateTime);
-                    upd.Parameters.Add("@Description", OdbcType.Text);
-                    upd.Parameters.Add("@ClaimPub", OdbcType.VarChar);
-                    upd.Parameters.Add("@ClaimId", OdbcType.Int);
-                    upd.Parameters.Add("@AdjActivityPub", OdbcType.VarChar);
-                    upd.Parameters.Add("@AdjActivityId", OdbcType.Int);
-                    upd.Prepare();
-                    sql = "INSERT INTO AdjActivity(ClaimPub,ClaimId,AdjActivityPub,AdjActivityId,AdjusterPub,AdjusterId,AdjActivityGuid,DateTime,Description,AdjActivityExported) VALUES(?,?,?,?,?,?,?,?,?,NULL)";
-                    ins = new OdbcCommand(sql, cn);
-                    ins.Parameters.Add("@ClaimPub", OdbcType.VarChar);
-                    ins.Parameters.Add("@ClaimId", OdbcType.Int);
-                    ins.Parameters.Add("@AdjActivityPub", OdbcType.VarChar);
-                    ins.Parameters.Add("@AdjActivityId", OdbcType.Int);
-                    ins.Parameters.Add("@AdjusterPub", OdbcType.VarChar);
-                    ins.Parameters.Add("@AdjusterId", OdbcType.Int);
-                    ins.Parameters.Add("@AdjActivityGuid", OdbcType.Binary);
-                    ins.Parameters.Add("@DateTime", OdbcType.DateTime);
-                    ins.Parameters.Add("@Description", OdbcType.Text);
-                    ins.Prepare();
-                    foreach (DataRow row in actTable.Rows)
+                    // apply activity updates
+                    var actTable = dsUpdates.Tables["Activity"];
+                    if (actTable != null)
                     {
-                        // split FileNumber in row
-                        ClaimPub2 = "";
-                        ClaimId2 = "";
-                        SplitFileNumber(Conversions.ToString(row["FileNumber"]), ref ClaimPub2, ref ClaimId2);
-                        if (string.Compare(ClaimPub, ClaimPub2, false) != 0 || string.Compare(ClaimId, ClaimId2, false) != 0)
-                            throw new ApplicationException("File numbers for update do not match.");
-                        // attempt update
-                        sel.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
-                        OdbcDataReader rdr = sel.ExecuteReader();
-                        if (rdr.Read())
+                        string sql;
+                        OdbcCommand sel;
+                        OdbcCommand ins;
+                        OdbcCommand upd;
+                        Guid g;
+                        sql = "SELECT AdjActivityPub, AdjActivityId FROM AdjActivity WHERE AdjActivityGuid = ?";
+                        sel = new OdbcCommand(sql, cn);
+                        sel.Parameters.Add("@AdjActivityGuid", OdbcType.Binary);
+                        sel.Prepare();
+                        sql = "UPDATE AdjActivity SET DateTime = ?, Description = ?, AdjActivityExported = NULL WHERE ClaimPub = ? AND ClaimId = ? AND AdjActivityPub = ? AND AdjActivityId = ?";
+                        upd = new OdbcCommand(sql, cn);
+                        upd.Parameters.Add("@DateTime", OdbcType.DateTime);
+                        upd.Parameters.Add("@Description", OdbcType.Text);
+                        upd.Parameters.Add("@ClaimPub", OdbcType.VarChar);
+                        upd.Parameters.Add("@ClaimId", OdbcType.Int);
+                        upd.Parameters.Add("@AdjActivityPub", OdbcType.VarChar);
+                        upd.Parameters.Add("@AdjActivityId", OdbcType.Int);
+                        upd.Prepare();
+                        sql = "INSERT INTO AdjActivity(ClaimPub,ClaimId,AdjActivityPub,AdjActivityId,AdjusterPub,AdjusterId,AdjActivityGuid,DateTime,Description,AdjActivityExported) VALUES(?,?,?,?,?,?,?,?,?,NULL)";
+                        ins = new OdbcCommand(sql, cn);
+                        ins.Parameters.Add("@ClaimPub", OdbcType.VarChar);
+                        ins.Parameters.Add("@ClaimId", OdbcType.Int);
+                        ins.Parameters.Add("@AdjActivityPub", OdbcType.VarChar);
+                        ins.Parameters.Add("@AdjActivityId", OdbcType.Int);
+                        ins.Parameters.Add("@AdjusterPub", OdbcType.VarChar);
+                        ins.Parameters.Add("@AdjusterId", OdbcType.Int);
+                        ins.Parameters.Add("@AdjActivityGuid", OdbcType.Binary);
+                        ins.Parameters.Add("@DateTime", OdbcType.DateTime);
+                        ins.Parameters.Add("@Description", OdbcType.Text);
+                        ins.Prepare();
+                        foreach (DataRow row in actTable.Rows)
                         {
-                            ActivityPub = Conversions.ToString(rdr["AdjActivityPub"]);
-                            ActivityId = Conversions.ToInteger(rdr["AdjActivityId"]);
-                            rdr.Close();
-                            upd.Parameters["@DateTime"].Value = row["DateTime"];
-                            upd.Parameters["@Description"].Value = row["Description"];
-                            upd.Parameters["@ClaimPub"].Value = ClaimPub;
-                            upd.Parameters["@ClaimId"].Value = Conversions.ToInteger(ClaimId);
-                            upd.Parameters["@AdjActivityPub"].Value = ActivityPub;
-                            upd.Parameters["@AdjActivityId"].Value = ActivityId;
-                            if (upd.ExecuteNonQuery() == 0)
-                                retVal = false;
-                        }
-                        else
-                        {
-                            // if not found, INSERT
-                            rdr.Close();
-                            ActivityPub = GetPublisher(cn);
-                            ActivityId = GenerateKey(cn, "AdjActivity");
-                            ins.Parameters["@ClaimPub"].Value = ClaimPub;
-                            ins.Parameters["@ClaimId"].Value = ClaimId;
-                            ins.Parameters["@AdjActivityPub"].Value = ActivityPub;
-                            ins.Parameters["@AdjActivityId"].Value = ActivityId;
-                            ins.Parameters["@AdjusterPub"].Value = AdjusterPub;
-                            ins.Parameters["@AdjusterId"].Value = AdjusterId;
-                            ins.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
-                            ins.Parameters["@DateTime"].Value = row["DateTime"];
-                            ins.Parameters["@Description"].Value = row["Description"];
-                            ins.ExecuteNonQuery();
+                            // split FileNumber in row
+                            ClaimPub2 = "";
+                            ClaimId2 = "";
+                            SplitFileNumber(Conversions.ToString(row["FileNumber"]), ref ClaimPub2, ref ClaimId2);
+                            if (string.Compare(ClaimPub, ClaimPub2, false) != 0 || string.Compare(ClaimId, ClaimId2, false) != 0)
+                                throw new ApplicationException("File numbers for update do not match.");
+                            // attempt update
+                            sel.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
+                            OdbcDataReader rdr = sel.ExecuteReader();
+                            if (rdr.Read())
+                            {
+                                ActivityPub = Conversions.ToString(rdr["AdjActivityPub"]);
+                                ActivityId = Conversions.ToInteger(rdr["AdjActivityId"]);
+                                rdr.Close();
+                                upd.Parameters["@DateTime"].Value = row["DateTime"];
+                                upd.Parameters["@Description"].Value = row["Description"];
+                                upd.Parameters["@ClaimPub"].Value = ClaimPub;
+                                upd.Parameters["@ClaimId"].Value = Conversions.ToInteger(ClaimId);
+                                upd.Parameters["@AdjActivityPub"].Value = ActivityPub;
+                                upd.Parameters["@AdjActivityId"].Value = ActivityId;
+                                if (upd.ExecuteNonQuery() == 0)
+                                    retVal = false;
+                            }
+                            else
+                            {
+                                // if not found, INSERT
+                                rdr.Close();
+                                ActivityPub = GetPublisher(cn);
+                                ActivityId = GenerateKey(cn, "AdjActivity");
+                                ins.Parameters["@ClaimPub"].Value = ClaimPub;
+                                ins.Parameters["@ClaimId"].Value = ClaimId;
+                                ins.Parameters["@AdjActivityPub"].Value = ActivityPub;
+                                ins.Parameters["@AdjActivityId"].Value = ActivityId;
+                                ins.Parameters["@AdjusterPub"].Value = AdjusterPub;
+                                ins.Parameters["@AdjusterId"].Value = AdjusterId;
+                                ins.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
+                                ins.Parameters["@DateTime"].Value = row["DateTime"];
+                                ins.Parameters["@Description"].Value = row["Description"];
+                                ins.ExecuteNonQuery();
+                            }
                         }
                     }
                 }
-
-                cn.Close();
+                finally
+                {
+                    cn.Close();
+                }
             }
             else
             {
