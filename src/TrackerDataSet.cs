@@ -54,10 +54,11 @@ namespace CATOrganizerSvcLib.TrackerDataSetTableAdapters
         {
             var cmd = TrackerQuery.Command("UPDATE AdjActivity SET AdjActivityGuid = ? WHERE ClaimPub = ? AND ClaimId = ? AND AdjActivityPub = ? AND AdjActivityId = ?",
                 AdjActivityGuid, ClaimPub, ClaimId, AdjActivityPub, AdjActivityId);
-            cmd.Connection.Open();
-            int n = cmd.ExecuteNonQuery();
-            cmd.Connection.Close();
-            return n;
+            using (cmd.Connection)
+            {
+                cmd.Connection.Open();
+                return cmd.ExecuteNonQuery();
+            }
         }
     }
 }

@@ -27,10 +27,11 @@ namespace CATOrganizerSvcLib.Tests
         static object Sql(string sql, params object[] values)
         {
             var cmd = TrackerDataSetTableAdapters.TrackerQuery.Command(sql, values);
-            cmd.Connection.Open();
-            object result = cmd.ExecuteScalar();
-            cmd.Connection.Close();
-            return result;
+            using (cmd.Connection)
+            {
+                cmd.Connection.Open();
+                return cmd.ExecuteScalar();
+            }
         }
 
         [Fact]
