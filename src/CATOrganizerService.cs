@@ -61,14 +61,14 @@ namespace CATOrganizerSvcLib
 
                 var Queries = new TrackerDataSetTableAdapters.QueriesTableAdapter();
 
-                foreach (object row in ds.Tables["ActivityDataTable"].Rows)
+                foreach (DataRow row in ds.Tables["ActivityDataTable"].Rows)
                 {
-                    if (Information.IsDBNull(NewLateBinding.LateIndexGet(row, new[] { "AdjActivityGuid" }, null)))
+                    if (Information.IsDBNull(row["AdjActivityGuid"]))
                     {
-                        NewLateBinding.LateIndexSet(row, new object[] { "AdjActivityGuid", Guid.NewGuid().ToByteArray() }, null);
-                        Queries.UpdateAdjActivityGuid((byte[])NewLateBinding.LateIndexGet(row, new[] { "AdjActivityGuid" }, null),
-                            ClaimPub, Conversions.ToInteger(ClaimId), Conversions.ToString(NewLateBinding.LateIndexGet(row, new[] { "AdjActivityPub" }, null)),
-                            Conversions.ToInteger(NewLateBinding.LateIndexGet(row, new[] { "AdjActivityId" }, null)));
+                        row["AdjActivityGuid"] = Guid.NewGuid().ToByteArray();
+                        Queries.UpdateAdjActivityGuid((byte[])row["AdjActivityGuid"],
+                            ClaimPub, Conversions.ToInteger(ClaimId), Conversions.ToString(row["AdjActivityPub"]),
+                            Conversions.ToInteger(row["AdjActivityId"]));
                         Dirty = true;
                     }
                 }
