@@ -105,7 +105,7 @@ namespace CATOrganizerSvcLib
 
             if (Result.bFound)
             {
-                Result.bReassigned = (!(!Conversions.ToBoolean(Information.IsDBNull(rdr["TrackerUserName"])) && !Conversions.ToBoolean(Operators.CompareObjectNotEqual(Username, rdr["TrackerUserName"], false))) ? true : false);
+                Result.bReassigned = Information.IsDBNull(rdr["TrackerUserName"]) || Conversions.ToBoolean(Operators.CompareObjectNotEqual(Username, rdr["TrackerUserName"], false));
 
                 if (Result.bReassigned)
                 {
@@ -114,7 +114,7 @@ namespace CATOrganizerSvcLib
                 }
                 else
                 {
-                    Result.bClosed = !(rdr["Closed"] == DBNull.Value);
+                    Result.bClosed = rdr["Closed"] != DBNull.Value;
                     if (Result.bClosed)
                         Result.dateClosed = Conversions.ToDate(rdr["Closed"]);
                 }
