@@ -326,7 +326,6 @@ namespace CATOrganizerSvcLib
                         OdbcCommand sel;
                         OdbcCommand ins;
                         OdbcCommand upd;
-                        Guid g;
                         sql = "SELECT AdjActivityPub, AdjActivityId FROM AdjActivity WHERE AdjActivityGuid = ?";
                         sel = new OdbcCommand(sql, cn);
                         sel.Parameters.Add("@AdjActivityGuid", OdbcType.Binary);
@@ -361,7 +360,7 @@ namespace CATOrganizerSvcLib
                             if (string.Compare(ClaimPub, ClaimPub2, false) != 0 || string.Compare(ClaimId, ClaimId2, false) != 0)
                                 throw new ApplicationException("File numbers for update do not match.");
                             // attempt update
-                            sel.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
+                            sel.Parameters["@AdjActivityGuid"].Value = Conversions.ToGenericParameter<Guid>(row["ForeignId"]).ToByteArray();
                             OdbcDataReader rdr = sel.ExecuteReader();
                             if (rdr.Read())
                             {
@@ -389,7 +388,7 @@ namespace CATOrganizerSvcLib
                                 ins.Parameters["@AdjActivityId"].Value = ActivityId;
                                 ins.Parameters["@AdjusterPub"].Value = AdjusterPub;
                                 ins.Parameters["@AdjusterId"].Value = AdjusterId;
-                                ins.Parameters["@AdjActivityGuid"].Value = (g = Conversions.ToGenericParameter<Guid>(row["ForeignId"])).ToByteArray();
+                                ins.Parameters["@AdjActivityGuid"].Value = Conversions.ToGenericParameter<Guid>(row["ForeignId"]).ToByteArray();
                                 ins.Parameters["@DateTime"].Value = row["DateTime"];
                                 ins.Parameters["@Description"].Value = row["Description"];
                                 ins.ExecuteNonQuery();
